@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
@@ -36,7 +37,7 @@ namespace GoreLauncher
             pc.CheckedChanged += (s, e) => { if (pc.Checked) SetMode("pc"); };
             vr.CheckedChanged += (s, e) => { if (vr.Checked) SetMode("vr"); };
             play.Click += (s, e) => updater.Launch();
-            discord.LinkClicked += (s, e) => Process.Start(updater.State.Discord);
+            discord.LinkClicked += (s, e) => OpenLink(updater.State.Discord);
 
             // События приходят из фонового потока — передаём их окну
             updater.Status += t => Ui(() => { status.ForeColor = SystemColors.ControlText; status.Text = t; });
@@ -51,6 +52,13 @@ namespace GoreLauncher
         private void Ui(Action a)
         {
             try { BeginInvoke(a); } catch { /* окно уже закрыто */ }
+        }
+
+        // Ссылку открывает Windows; Mono так не умеет — отдаём её xdg-open
+        private static void OpenLink(string url)
+        {
+            try { Process.Start(url); }
+            catch (Win32Exception) { Process.Start("xdg-open", url); }
         }
 
         private void SetMode(string mode)

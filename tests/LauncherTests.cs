@@ -95,7 +95,7 @@ public class LauncherTests : IDisposable
     [Fact]
     public void Window_ShowsSavedNotesAndModeThenRunsUpdater()
     {
-        new LocalState { Notes = "Patch one\nPatch two", Mode = "vr" }.Save(Path.Combine(Updater.Root, "launcher-state.json"));
+        new LocalState { Notes = "Patch one\nPatch two", Mode = "vr", Discord = "https://d.example" }.Save(Path.Combine(Updater.Root, "launcher-state.json"));
         using (var form = new MainForm())
         {
             var all = new List<Control>();
@@ -104,6 +104,7 @@ public class LauncherTests : IDisposable
             Assert.Equal(new[] { "Patch one", "Patch two" }, all.OfType<TextBox>().Single().Lines);
             Assert.True(all.OfType<RadioButton>().Single(r => r.Text == "VR").Checked);
             form.Show();
+            Assert.True(all.OfType<LinkLabel>().Single().Visible);
             WaitFor(() => { Application.DoEvents(); return all.Any(c => c.Text == "No update server set yet (see README)."); });
         }
     }
