@@ -95,7 +95,8 @@ public class LauncherTests : IDisposable
     [Fact]
     public void Window_ShowsSavedNotesAndModeThenRunsUpdater()
     {
-        new LocalState { Notes = "Patch one\nPatch two", Mode = "vr", Discord = "https://d.example" }.Save(Path.Combine(Updater.Root, "launcher-state.json"));
+        var saved = Path.Combine(Updater.Root, "launcher-state.json");
+        new LocalState { Notes = "Patch one\nPatch two", Mode = "vr", Discord = "https://d.example" }.Save(saved);
         using (var form = new MainForm())
         {
             var all = new List<Control>();
@@ -106,6 +107,8 @@ public class LauncherTests : IDisposable
             form.Show();
             Assert.True(all.OfType<LinkLabel>().Single().Visible);
             WaitFor(() => { Application.DoEvents(); return all.Any(c => c.Text == "No update server set yet (see README)."); });
+            all.OfType<RadioButton>().Single(r => r.Text == "PC").Checked = true;
+            Assert.Equal("pc", LocalState.Load(saved).Mode);
         }
     }
 
