@@ -8,5 +8,6 @@ namespace GoreLauncher
     {
         [DataMember(Name = "version")] public string Version;
         [DataMember(Name = "url")] public string Url;
+        [DataMember(Name = "sha256")] public string Sha256;
     }
 }

@@ -162,6 +162,7 @@ namespace GoreLauncher
 
                 Status?.Invoke("Installing v" + Remote.Version + "...");
                 Install(zipPath);
+                if (Cancel) return; // отменили посреди распаковки — версию не пишем
                 TryDelete(zipPath); // получилось — архив больше не нужен
 
                 State.Version = Remote.Version;
@@ -283,6 +284,11 @@ namespace GoreLauncher
                 Status?.Invoke("Updating the launcher to v" + info.Version + "...");
                 Download(info.Url, tmp, 0);
                 if (Cancel) return true;
+                if (!string.IsNullOrWhiteSpace(info.Sha256) && !Sha256(tmp).Equals(info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                {
+                    TryDelete(tmp);
+                    throw new InvalidDataException("checksum didn't match"); // чужой или битый exe не запускаем
+                }
 
                 var bat = Path.Combine(Path.GetTempPath(), "gore-launcher-update.bat");
                 File.WriteAllText(bat,

@@ -135,6 +135,12 @@ public class LauncherTests : IDisposable
     {
         Release("1.0", Zip("Game.exe", "old.txt"));
         Run();
+        // Отмена посреди распаковки: Game и версия остаются прежними
+        Release("1.1", Zip("Game.exe", "new.txt"));
+        var u = new Updater();
+        u.Status += s => { if (s.StartsWith("Installing")) u.Cancel = true; };
+        u.Run();
+        Assert.Equal("1.0", new Updater().State.Version);
         Release("1.2.10", Zip("Game.exe", "new.txt"));
         Run();
         Assert.True(File.Exists(Path.Combine(Updater.GameDir, "new.txt")));
@@ -220,10 +226,21 @@ public class LauncherTests : IDisposable
         File.AppendAllText(exe, Updater.StampMark + url + "version.json");
         // Новый «лаунчер» — заглушка игры: запустившись, она оставит args.txt
         files["new.exe"] = File.ReadAllBytes(Path.Combine(Bin, "Game.exe"));
-        Release("1.0", Zip("Game.exe"), null, ", \"launcher\": {\"version\": \"9.0\", \"url\": \"" + url + "new.exe\"}");
-
+        var launcherKey = ", \"launcher\": {\"version\": \"9.0\", \"url\": \"" + url + "new.exe\", \"sha256\": \"";
         var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
         start.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs")) + ":" + start.EnvironmentVariables["PATH"];
+
+        // Exe с чужой суммой не ставится: лаунчер остаётся и ставит игру
+        Release("1.0", Zip("Game.exe"), null, launcherKey + new string('0', 64) + "\"}");
+        using (var launcher = Process.Start(start))
+        {
+            WaitFor(() => File.Exists(Path.Combine(Updater.GameDir, "Game.exe")));
+            launcher.Kill();
+        }
+        Assert.False(File.Exists(exe + ".new"));
+
+        var sha = string.Concat(SHA256.Create().ComputeHash(files["new.exe"]).Select(b => b.ToString("x2")));
+        Release("1.0", Zip("Game.exe"), null, launcherKey + sha.ToUpper() + "\"}");
         using (var launcher = Process.Start(start))
         {
             WaitFor(() => launcher.HasExited);
