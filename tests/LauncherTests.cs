@@ -67,11 +67,13 @@ public class LauncherTests : IDisposable
         return m.ToArray();
     }
 
+    static string Sha(byte[] b) { return string.Concat(SHA256.Create().ComputeHash(b).Select(x => x.ToString("x2"))); }
+
     // Выкладывает релиз: zip и version.json с его SHA-256.
     void Release(string version, byte[] zip, string sha = null, string extra = "")
     {
         files["game.zip"] = zip;
-        sha = sha ?? string.Concat(SHA256.Create().ComputeHash(zip).Select(b => b.ToString("x2")));
+        sha = sha ?? Sha(zip);
         files["version.json"] = Encoding.UTF8.GetBytes("{\"version\": \"" + version + "\", \"zip\": \"" + url + "game.zip\", \"size\": " +
             zip.Length + ", \"sha256\": \"" + sha + "\", \"exe\": \"Game.exe\"" + extra + "}");
     }
@@ -239,8 +241,7 @@ public class LauncherTests : IDisposable
         }
         Assert.False(File.Exists(exe + ".new"));
 
-        var sha = string.Concat(SHA256.Create().ComputeHash(files["new.exe"]).Select(b => b.ToString("x2")));
-        Release("1.0", Zip("Game.exe"), null, launcherKey + sha.ToUpper() + "\"}");
+        Release("1.0", Zip("Game.exe"), null, launcherKey + Sha(files["new.exe"]).ToUpper() + "\"}");
         using (var launcher = Process.Start(start))
         {
             WaitFor(() => launcher.HasExited);
