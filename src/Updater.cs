@@ -103,7 +103,7 @@ namespace GoreLauncher
         {
             try
             {
-                ServicePointManager.SecurityProtocol |= (SecurityProtocolType)3072; // TLS 1.2 — старый .NET про него не слышал
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; // старый .NET сам TLS 1.2 не включает
 
                 var url = ManifestUrl();
                 if (string.IsNullOrWhiteSpace(url)) { Error?.Invoke("No update server set yet (see README)."); Done?.Invoke(); return; }
