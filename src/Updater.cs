@@ -40,8 +40,8 @@ namespace GoreLauncher
             get
             {
                 var name = !string.IsNullOrEmpty(State.Exe) ? State.Exe : "gore extraction.exe";
-                var dir = Path.Combine(GameDir, name);
-                if (File.Exists(dir)) return dir;
+                var path = Path.Combine(GameDir, name);
+                if (File.Exists(path)) return path;
                 try
                 {
                     return Directory.Exists(GameDir)
@@ -72,8 +72,8 @@ namespace GoreLauncher
 
             if (!string.IsNullOrWhiteSpace(State.ManifestUrl)) return State.ManifestUrl.Trim();
 
-            var exe = StampedUrl();
-            if (!string.IsNullOrWhiteSpace(exe)) return exe;
+            var stamped = StampedUrl();
+            if (!string.IsNullOrWhiteSpace(stamped)) return stamped;
 
             return ""; // ничего не знаем - честно скажем, что пока не настроено
         }
@@ -247,10 +247,10 @@ namespace GoreLauncher
                 foreach (var e in zip.Entries)
                 {
                     if (Cancel) return;
-                    var rel = Path.GetFullPath(Path.Combine(stage, e.FullName));
-                    if (!rel.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue; // файл пытался выйти за пределы папки - выкидываем
-                    if (string.IsNullOrEmpty(e.Name)) Directory.CreateDirectory(rel); // запись-папка
-                    else { Directory.CreateDirectory(Path.GetDirectoryName(rel)); e.ExtractToFile(rel, true); }
+                    var target = Path.GetFullPath(Path.Combine(stage, e.FullName));
+                    if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue; // файл пытался выйти за пределы папки - выкидываем
+                    if (string.IsNullOrEmpty(e.Name)) Directory.CreateDirectory(target); // запись-папка
+                    else { Directory.CreateDirectory(Path.GetDirectoryName(target)); e.ExtractToFile(target, true); }
                     done++;
                     if (done % 20 == 0 || done == total) Progress?.Invoke(done, total, 0);
                 }
