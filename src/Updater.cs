@@ -151,7 +151,7 @@ namespace GoreLauncher
                 {
                     Status?.Invoke("Checking the download...");
                     Progress?.Invoke(0, 0, 0);
-                    if (!Sha256(zipPath).Equals(Remote.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                    if (!SumMatches(zipPath, Remote.Sha256))
                     {
                         TryDelete(zipPath);
                         Error?.Invoke("The download was damaged (checksum didn't match). Try again.");
@@ -284,7 +284,7 @@ namespace GoreLauncher
                 Status?.Invoke("Updating the launcher to v" + info.Version + "...");
                 Download(info.Url, tmp, 0);
                 if (Cancel) return true;
-                if (!string.IsNullOrWhiteSpace(info.Sha256) && !Sha256(tmp).Equals(info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(info.Sha256) && !SumMatches(tmp, info.Sha256))
                 {
                     TryDelete(tmp);
                     throw new InvalidDataException("checksum didn't match"); // чужой или битый exe не запускаем
@@ -354,6 +354,12 @@ namespace GoreLauncher
                 foreach (var b in h) sb.Append(b.ToString("x2"));
                 return sb.ToString();
             }
+        }
+
+        // Сумма из манифеста пишется в любом регистре.
+        private static bool SumMatches(string path, string sha256)
+        {
+            return Sha256(path).Equals(sha256.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
         private static string SanitizeFile(string v)
